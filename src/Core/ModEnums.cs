@@ -1,0 +1,27 @@
+/*
+ * Lists the ghost abilities players can use and the categories of things those abilities may
+ * target.
+ */
+namespace PoltergeistProtocol.Core
+{
+    public enum GhostAbilityId
+    {
+        PoltergeistFlick,
+        CursedRattle,
+        RoomLightFlicker,
+        MonsterVoiceHijack,
+        AcousticDecoy,
+        ColdSpotSlow,
+        GhostlyGlint
+    }
+
+    public enum TargetCategory
+    {
+        Door,
+        Valuable,
+        Cart,
+        Player,
+        MonsterBoop,
+        MonsterOther
+    }
+}
