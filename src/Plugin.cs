@@ -39,8 +39,8 @@ public sealed class Plugin : BaseUnityPlugin
             return;
         }
 
-        // The Harmony id is the plugin GUID, so UnpatchSelf in OnDestroy removes only this
-        // plugin's patches.
+        // The Harmony id is the plugin GUID, so UnpatchAll(PluginGuid) in OnDestroy removes only
+        // this plugin's patches.
         HarmonyInstance = new Harmony(PluginGuid);
         HarmonyInstance.PatchAll(typeof(Plugin).Assembly);
 
@@ -62,7 +62,7 @@ public sealed class Plugin : BaseUnityPlugin
             Runtime = null;
         }
 
-        HarmonyInstance?.UnpatchSelf();
+        HarmonyInstance?.UnpatchAll(PluginGuid);
         HarmonyInstance = null;
     }
 }

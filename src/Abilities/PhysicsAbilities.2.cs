@@ -331,7 +331,7 @@ public sealed class PhysicsAbilities {
 
         var config = Plugin.ConfigSettings;
         float duration = config.CursedRattleDuration.Value;
-        _guardrails.ApplySafeLootProtection(pgo, duration, lightProtection: true);
+        _guardrails.ApplySafeLootProtection(pgo, duration, suppressEnemyInvestigate: true);
 
         _rattles.Add(new RattleEntry {
             Pgo = pgo,

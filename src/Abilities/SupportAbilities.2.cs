@@ -86,7 +86,7 @@ public sealed class SupportAbilities {
 
         var config = Plugin.ConfigSettings;
         float duration = config.EmergencyCushionDuration.Value;
-        _guardrails.ApplySafeLootProtection(pgo, duration, lightProtection: false);
+        _guardrails.ApplySafeLootProtection(pgo, duration, suppressEnemyInvestigate: false);
         pgo.OverrideDrag(config.EmergencyCushionDragValue.Value, duration);
         pgo.OverrideAngularDrag(config.EmergencyCushionDragValue.Value, duration);
 

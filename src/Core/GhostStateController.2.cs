@@ -257,7 +257,7 @@ public sealed class GhostStateController
         ToastTimer = duration;
     }
 
-    public void PlaySubtleCue(bool positive)
+    public void PlaySubtleCue(bool positive = true)
     {
         var cfg = Plugin.ConfigSettings;
         var head = PlayerAvatar.instance?.playerDeathHead;

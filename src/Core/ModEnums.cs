@@ -12,7 +12,19 @@ namespace PoltergeistProtocol.Core
         MonsterVoiceHijack,
         AcousticDecoy,
         ColdSpotSlow,
-        GhostlyGlint
+        GhostlyGlint,
+        DoorSlamHold,
+        CartTapBrake,
+        HeadWiggleHonk,
+        PhantomFalseAlarm,
+        CursedGrip,
+        DeadHeadVentriloquism,
+        HauntedWalkie,
+        SpectralBoop,
+        TinyTripwire,
+        EmergencyCushion,
+        StaticJumpStart,
+        GoosebumpBoost
     }
 
     public enum TargetCategory
@@ -22,6 +34,8 @@ namespace PoltergeistProtocol.Core
         Cart,
         Player,
         MonsterBoop,
-        MonsterOther
+        MonsterOther,
+        Head,
+        Physics
     }
 }

@@ -23,6 +23,16 @@ namespace PoltergeistProtocol.Networking
         GhostlyGlintBroadcast = 25,
         SeanceNotifyBroadcast = 28,
         BetPlacedSync = 29,
-        BetResolvedBroadcast = 30
+        BetResolvedBroadcast = 30,
+        HeadWiggleRequest = 31,
+        CursedGripRequest = 32,
+        HauntedWalkieSync = 33,
+        VentriloquismBroadcast = 34,
+        PhantomFalseAlarmBroadcast = 35,
+        SpectralBoopRequest = 36,
+        TinyTripwireRequest = 37,
+        EmergencyCushionRequest = 38,
+        StaticJumpStartRequest = 39,
+        GoosebumpBoostRequest = 40
     }
 }
