@@ -246,7 +246,7 @@ namespace BepInEx.Configuration
             System.IO.File.WriteAllText(ConfigFilePath, sb.ToString());
         }
 
-        internal static string Format(object value) => value is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : value?.ToString() ?? string.Empty;
+        internal static string Format(object value) => value is bool b ? (b ? "true" : "false") : value is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : value?.ToString() ?? string.Empty;
 
         private static object Parse(string text, Type type)
         {

@@ -84,7 +84,7 @@ public sealed class PlayerAvatar : MonoBehaviour
         if (deadSet) return;
         deadSet = true;
         isDisabled = true;
-        var headObject = new GameObject(playerName + " Head");
+        var headObject = new GameObject(playerName + "Head");
         headObject.transform.position = transform.position + Vector3.up * 0.2f;
         headObject.AddComponent<BoxCollider>().size = Vector3.one * 0.4f;
         headObject.AddComponent<Rigidbody>().mass = 0.6f;

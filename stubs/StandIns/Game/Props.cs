@@ -234,7 +234,9 @@ public sealed class PhysGrabCart : MonoBehaviour
     {
         foreach (var item in itemsInCart)
         {
-            if (item != null && item.rb != null && item.playerGrabbing.Count == 0) item.rb.position = rb.position + Vector3.up * 0.6f;
+            if (item == null || item.rb == null || item.playerGrabbing.Count > 0) continue;
+            item.rb.position = rb.position + Vector3.up * 0.6f;
+            item.rb.linearVelocity = rb.linearVelocity;
         }
     }
 }
