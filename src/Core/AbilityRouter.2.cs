@@ -198,7 +198,7 @@ namespace PoltergeistProtocol.Core
                     CurrentTargetHint = PlayerAvatar.instance?.playerDeathHead != null ? "Target: Your Severed Head" : "No Severed Head";
                     return;
                 case GhostAbilityId.HauntedWalkie:
-                    CurrentTargetHint = $"{cfg.HauntedWalkieDuration.Value:0.1}s distorted mic/TTS ({cfg.HauntedWalkieRange.Value:0}m)";
+                    CurrentTargetHint = $"{cfg.HauntedWalkieDuration.Value:0.0}s distorted mic/TTS ({cfg.HauntedWalkieRange.Value:0}m)";
                     return;
                 case GhostAbilityId.PhantomFalseAlarm:
                     CurrentTargetHint = "Plays 3D sound at aim point (AI ignores)";
@@ -226,7 +226,7 @@ namespace PoltergeistProtocol.Core
                     return;
                 case GhostAbilityId.GoosebumpBoost:
                     var teammate = FindNearbyLivingPlayer(cfg.GoosebumpBoostPassThroughRadius.Value);
-                    CurrentTargetHint = teammate != null ? $"Ready to boost: {SemiFunc.PlayerGetName(teammate)} (+{(cfg.GoosebumpBoostStaminaGainPercent.Value * 100f):0}% stamina)" : $"Float within {cfg.GoosebumpBoostPassThroughRadius.Value:0.1}m of a living teammate";
+                    CurrentTargetHint = teammate != null ? $"Ready to boost: {SemiFunc.PlayerGetName(teammate)} (+{(cfg.GoosebumpBoostStaminaGainPercent.Value * 100f):0}% stamina)" : $"Float within {cfg.GoosebumpBoostPassThroughRadius.Value:0.0}m of a living teammate";
                     return;
             }
 
@@ -335,7 +335,7 @@ namespace PoltergeistProtocol.Core
             // left still fires.
             if (remaining > 0.05f)
             {
-                _state.ShowToast($"Cooldown: {remaining:0.1}s", 1.1f);
+                _state.ShowToast($"Cooldown: {remaining:0.0}s", 1.1f);
                 return;
             }
 
@@ -607,7 +607,7 @@ namespace PoltergeistProtocol.Core
             float remaining = GetLocalCooldownRemaining(GhostAbilityId.HeadWiggleHonk);
             if (remaining > 0.05f)
             {
-                _state.ShowToast($"Head Wiggle CD: {remaining:0.1}s", 1.0f);
+                _state.ShowToast($"Head Wiggle CD: {remaining:0.0}s", 1.0f);
                 return;
             }
 
@@ -639,7 +639,7 @@ namespace PoltergeistProtocol.Core
             float remaining = GetLocalCooldownRemaining(GhostAbilityId.DeadHeadVentriloquism);
             if (remaining > 0.05f)
             {
-                _state.ShowToast($"Ventriloquism CD: {remaining:0.1}s", 1.0f);
+                _state.ShowToast($"Ventriloquism CD: {remaining:0.0}s", 1.0f);
                 return;
             }
 
@@ -664,7 +664,7 @@ namespace PoltergeistProtocol.Core
             float remaining = GetLocalCooldownRemaining(GhostAbilityId.HauntedWalkie);
             if (remaining > 0.05f)
             {
-                _state.ShowToast($"Walkie CD: {remaining:0.1}s", 1.0f);
+                _state.ShowToast($"Walkie CD: {remaining:0.0}s", 1.0f);
                 return;
             }
 

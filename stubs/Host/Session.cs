@@ -135,7 +135,10 @@ namespace Host
             return Keyboard.current[key];
         }
 
-        /// <summary>Turns the ghost toward a point with one frame of mouse motion (0.14° a unit, as the ghost reads it).</summary>
+        /// <summary>
+        /// Turns the ghost toward a point with one frame of mouse motion (0.14° a unit, as the ghost
+        /// reads it), then runs one more frame so that what reads the aim sees the new pose.
+        /// </summary>
         private static void Face(Vector3 target)
         {
             var cam = SpectateCamera.instance ?? throw new InvalidOperationException("not spectating");
@@ -147,7 +150,7 @@ namespace Host
             float dyaw = Wrap(yaw - euler.y);
             float dpitch = Wrap(pitch - euler.x);
             Mouse.current.delta.Set(new Vector2(dyaw / 0.14f, -dpitch / 0.14f));
-            Frames(1);
+            Frames(2);
         }
 
         /// <summary>Faces the object and floats forward (W held) until within 3 m, for at most 8 seconds.</summary>
