@@ -84,7 +84,7 @@ namespace PoltergeistProtocol.Tests
             // The vase's own 3 s cooldown was cleared with the round, so a second flick moves it.
             var vase = UnityLoop.Find("Vase").GetComponent<Rigidbody>();
             Assert.True(vase.linearVelocity.magnitude < 0.01f);
-            Run("tap F", "face Vase", "tap Mouse0");
+            Run("tap F", "approach Vase", "tap Mouse0");
             Assert.True(vase.linearVelocity.magnitude > 1f);
         }
 

@@ -32,7 +32,7 @@ namespace PoltergeistProtocol.Tests
             foreach (var line in lines)
             {
                 last = Session.Run(line);
-                Assert.DoesNotContain("commands:", last);
+                Assert.DoesNotContain("type 'help'", last);
             }
 
             return last;

@@ -57,9 +57,9 @@ namespace Host
             {
                 return Execute(words[0].ToLowerInvariant(), words.Skip(1).ToArray(), line.Trim());
             }
-            catch (Exception e) when (e is ArgumentException || e is FormatException || e is IndexOutOfRangeException || e is InvalidOperationException)
+            catch (Exception e)
             {
-                return e.Message + "\n" + Usage;
+                return e.Message + " (type 'help' for the commands)";
             }
         }
 
@@ -86,6 +86,9 @@ namespace Host
                 case "grab": Grab(a[1]).GrabStarted(Find(a[0]).GetComponent<PhysGrabber>()); Frames(1); break;
                 case "drop": Grab(a[1]).GrabEnded(Find(a[0]).GetComponent<PhysGrabber>()); Frames(1); break;
                 case "hit": Grab(a[0]).impactDetector.ImpactLight(3f, Find(a[0]).transform.position); Frames(1); break;
+                case "break" when Find(a[0]).GetComponent<PhysGrabHinge>() is PhysGrabHinge hinge:
+                    hinge.broken = true;
+                    return a[0] + " broke";
                 case "break":
                     Grab(a[0]).impactDetector.Break(100f, Find(a[0]).transform.position, 2, a.Length > 1 && a[1] == "force");
                     Frames(1);
@@ -246,7 +249,7 @@ namespace Host
             foreach (var o in UnityLoop.FindAll<PhysGrabObject>().Where(o => !o.isPlayer && !o.hasHinge && !o.isCart && o.GetComponent<PlayerDeathHead>() == null))
             {
                 var battery = o.GetComponent<ItemBattery>();
-                sb.AppendLine($"object {o.name}: at {o.rb.position} velocity {o.rb.linearVelocity} drag {o.rb.linearDamping:0.0}" +
+                sb.AppendLine($"object {o.name}: at {o.rb.position} velocity {o.rb.linearVelocity} spin {o.rb.angularVelocity.magnitude:0.0} drag {o.rb.linearDamping:0.0}" +
                               (o.dead ? " BROKEN" : string.Empty) + (o.indestructibleTimer > 0f ? " protected" : string.Empty) +
                               (o.playerGrabbing.Count > 0 ? " held by " + o.playerGrabbing[0].playerAvatar.playerName : string.Empty) +
                               (battery != null ? $" battery {battery.batteryLife:0}% bars {battery.currentBars}" : string.Empty) +

@@ -67,7 +67,7 @@ public sealed class PhysGrabObject : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GrabEnded(PhysGrabber player) => playerGrabbing.Remove(player);
 
-    /// <summary>A held object follows its holder; overrides run out and drag returns to normal.</summary>
+    /// <summary>A held object (not a cart) follows its holder; overrides run out and drag returns to normal.</summary>
     private void FixedUpdate()
     {
         float dt = Time.fixedDeltaTime;
@@ -75,7 +75,7 @@ public sealed class PhysGrabObject : MonoBehaviour
         breakEffectsTimer -= dt;
         if (_dragTimer > 0f && (_dragTimer -= dt) <= 0f) rb.linearDamping = _baseDrag;
         if (_angularDragTimer > 0f && (_angularDragTimer -= dt) <= 0f) rb.angularDamping = _baseAngularDrag;
-        if (playerGrabbing.Count > 0 && playerGrabbing[0] != null)
+        if (playerGrabbing.Count > 0 && playerGrabbing[0] != null && !isCart)
         {
             Transform holder = playerGrabbing[0].transform;
             rb.position = holder.position + holder.forward * 0.8f + Vector3.up * 1.2f;

@@ -161,8 +161,9 @@ namespace UnityEngine
             {
                 impact = -v.y;
                 pos.y = bottom;
-                v = new Vector3(v.x * 0.8f, 0f, v.z * 0.8f);
-                w *= 0.8f;
+                float friction = Mathf.Max(0f, 1f - 4f * dt);
+                v = new Vector3(v.x * friction, 0f, v.z * friction);
+                w *= friction;
             }
 
             linearVelocity = v;
