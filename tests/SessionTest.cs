@@ -41,7 +41,8 @@ namespace PoltergeistProtocol.Tests
         /// <summary>Dies, floats, faces the target from close by and picks the ability by its HUD name.</summary>
         protected void Aim(string target, string ability)
         {
-            Run("die", "wait 0.1", "tap F");
+            Run("die", "wait 0.1");
+            if (Run("hud").StartsWith("POLTERGEIST")) Run("tap F");
             if (target != null) Run("approach " + target);
             for (int i = 0; i < 25 && !Session.Run("hud").Contains("] " + ability + " ("); i++) Run("tap E");
             Assert.Contains("] " + ability + " (", Session.Run("hud"));
