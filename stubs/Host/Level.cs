@@ -50,9 +50,9 @@ namespace Host
             tool.AddComponent<ItemToggle>();
             tool.AddComponent<ItemAttributes>().itemType = SemiFunc.itemType.tool;
 
-            Monster("Gnome", EnemyType.Light, new Vector3(6f, 0f, 8f), 2f, true);
-            Monster("Brute", EnemyType.Heavy, new Vector3(-6f, 0f, 10f), 30f, false);
-            Monster("Hunter", EnemyType.Medium, new Vector3(-18f, 0f, -18f), 6f, false);
+            Monster("Gnome", EnemyType.Light, new Vector3(6f, 0f, 8f), 1.2f, 2f, true);
+            Monster("Brute", EnemyType.Heavy, new Vector3(-6f, 0f, 10f), 2.4f, 30f, false);
+            Monster("Hunter", EnemyType.Medium, new Vector3(-18f, 0f, -18f), 1.6f, 6f, false);
 
             var lights = LightManager.instance;
             lights.propLights.Add(Lamp("Lamp1", new Vector3(1f, 2.5f, 6f)).AddComponent<PropLight>());
@@ -97,13 +97,13 @@ namespace Host
             return item;
         }
 
-        private static void Monster(string name, EnemyType type, Vector3 position, float mass, bool gnome)
+        private static void Monster(string name, EnemyType type, Vector3 position, float height, float mass, bool gnome)
         {
-            var body = Box(new GameObject(name), position, new Vector3(0.8f, 1.6f, 0.8f), new Vector3(0f, 0.8f, 0f));
+            var body = Box(new GameObject(name), position, new Vector3(0.8f, height, 0.8f), Vector3.up * (height / 2f));
             var rb = Body(body, mass);
             var center = new GameObject(name + "Center").transform;
             center.SetParent(body.transform, false);
-            center.localPosition = Vector3.up * 0.8f;
+            center.localPosition = Vector3.up * (height / 2f);
             var parent = body.AddComponent<EnemyParent>();
             parent.enemyName = name;
             var enemy = body.AddComponent<Enemy>();

@@ -102,17 +102,9 @@ public sealed class Enemy : MonoBehaviour
     {
         float dt = Time.deltaTime;
         chaseDisabledTimer -= dt;
-        if (HasStateStunned && StateStunned.stunTimer > 0f)
-        {
-            StateStunned.stunTimer -= dt;
-            return;
-        }
-
-        if (HasRigidbody && Rigidbody.followPositionDisabledTimer > 0f)
-        {
-            Rigidbody.followPositionDisabledTimer -= dt;
-            return;
-        }
+        bool stunned = HasStateStunned && (StateStunned.stunTimer -= dt) > 0f;
+        bool thrown = HasRigidbody && (Rigidbody.followPositionDisabledTimer -= dt) > 0f;
+        if (stunned || thrown) return;
 
         bool chasing = chaseTarget != null && chaseDisabledTimer <= 0f;
         bool investigating = !chasing && HasStateInvestigate && StateInvestigate.active;
