@@ -137,8 +137,11 @@ public sealed class PlayerController : MonoBehaviour
         _speedOverrideTimer = time;
     }
 
+    /// <summary>Sprinting (shift held) while alive drains stamina; a speed override runs out.</summary>
     private void Update()
     {
+        if (UnityEngine.InputSystem.Keyboard.current.leftShiftKey.isPressed && !PlayerAvatar.instance.deadSet)
+            EnergyCurrent = Mathf.Max(0f, EnergyCurrent - 10f * Time.deltaTime);
         if (_speedOverrideTimer <= 0f) return;
         _speedOverrideTimer -= Time.deltaTime;
         if (_speedOverrideTimer <= 0f) speedMultiplier = 1f;
