@@ -117,10 +117,10 @@ namespace Host
             for (int i = 0; i < count; i++) UnityLoop.Step();
         }
 
-        /// <summary>The HUD panel's text as the plug-in last drew it, without rich-text tags.</summary>
+        /// <summary>The HUD panel's text as the plug-in last drew it, without the rich-text tags it uses.</summary>
         public static string Hud()
         {
-            var lines = GUI.Drawn.Where(l => !l.StartsWith("[box")).Select(l => Regex.Replace(l, "<[^>]+>", string.Empty));
+            var lines = GUI.Drawn.Where(l => !l.StartsWith("[box")).Select(l => Regex.Replace(l, "</?(b|i|color)(=[^>]*)?>", string.Empty));
             string text = string.Join("\n", lines);
             return text.Length == 0 ? "(no HUD)" : text;
         }
