@@ -157,8 +157,6 @@ namespace BepInEx.Configuration
             }
         }
 
-        public T DefaultValue => (T)DefaultBoxed;
-
         internal override object BoxedValue { get => _value; set => Value = (T)value; }
     }
 

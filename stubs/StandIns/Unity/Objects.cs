@@ -61,7 +61,6 @@ namespace UnityEngine
         internal readonly List<Component> Components = new List<Component>();
 
         public Transform transform { get; }
-        public bool activeSelf { get; private set; } = true;
 
         public GameObject(string name)
         {
@@ -70,10 +69,6 @@ namespace UnityEngine
             Components.Add(transform);
             All.Add(this);
         }
-
-        public GameObject gameObject => this;
-
-        public void SetActive(bool value) => activeSelf = value;
 
         /// <summary>Awake runs at once, as Unity does when a component is added.</summary>
         public T AddComponent<T>() where T : Component, new()
@@ -209,7 +204,6 @@ namespace UnityEngine
 
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
         {
@@ -236,7 +230,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.Error.WriteLine(message);
         public static void LogException(Exception e) => Console.Error.WriteLine(e);
     }
 }
@@ -294,7 +287,7 @@ namespace StandIn
         {
             foreach (var mb in FindAll<MonoBehaviour>().ToList())
             {
-                if (!mb.destroyed && mb.enabled && mb.gameObject.activeSelf) mb.SendMessageTo(message);
+                if (!mb.destroyed && mb.enabled) mb.SendMessageTo(message);
             }
         }
     }
