@@ -9,8 +9,6 @@ namespace PoltergeistProtocol.Tests
     /// <summary>Light flicker, false alarm, cursed grip, ventriloquism, walkie, voice hijack and the voice hooks.</summary>
     public sealed class HauntTests : SessionTest
     {
-        private static T Get<T>(string name) => UnityLoop.Find(name).GetComponent<T>();
-
         private static PlayerVoiceChat Voice => PlayerVoiceChat.instance;
 
         [Fact]

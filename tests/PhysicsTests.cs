@@ -7,8 +7,6 @@ namespace PoltergeistProtocol.Tests
     /// <summary>Flick, door, cart, rattle, head wiggle and safe-loot protection, cast from the ghost.</summary>
     public sealed class PhysicsTests : SessionTest
     {
-        private static T Get<T>(string name) => UnityLoop.Find(name).GetComponent<T>();
-
         [Fact]
         public void FlickPushesWithinTheForceAndMassCapsAndProtects()
         {

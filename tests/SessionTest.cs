@@ -4,6 +4,7 @@ using System;
 using System.IO;
 using System.Linq;
 using Host;
+using StandIn;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -14,6 +15,8 @@ namespace PoltergeistProtocol.Tests
     {
         protected readonly string ConfigDir = Path.Combine(Path.GetTempPath(), "poltergeist-tests-" + Guid.NewGuid().ToString("N"));
         protected Session Session;
+
+        protected static T Get<T>(string name) => UnityLoop.Find(name).GetComponent<T>();
 
         protected string ConfigFile => Path.Combine(ConfigDir, "com.poltergeistprotocol.repo.cfg");
 

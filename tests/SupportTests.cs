@@ -7,8 +7,6 @@ namespace PoltergeistProtocol.Tests
     /// <summary>Emergency cushion, ghostly glint, static jump-start and goosebump boost.</summary>
     public sealed class SupportTests : SessionTest
     {
-        private static T Get<T>(string name) => UnityLoop.Find(name).GetComponent<T>();
-
         [Fact]
         public void EmergencyCushionSlowsAFallingValuableAndItLandsUnbroken()
         {
