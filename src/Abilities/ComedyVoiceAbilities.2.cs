@@ -664,7 +664,7 @@ namespace PoltergeistProtocol.Abilities
                 }
             }
 
-            return PlayerVoiceChat.instance;
+            return null;
         }
 
         private static bool IsSafeToToggle(ItemAttributes attrs)
