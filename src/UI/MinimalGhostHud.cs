@@ -46,17 +46,16 @@ public sealed class MinimalGhostHud
         GUI.Box(rect, GUIContent.none, _boxStyle);
 
         GUILayout.BeginArea(new Rect(rect.x + 10f, rect.y + 8f, rect.width - 20f, rect.height - 16f));
-        var c = Plugin.ConfigSettings;
         if (!state.IsFreeFloating)
         {
             GUILayout.Label($"<b>POLTERGEIST</b>  |  Ectoplasm: {ectoplasm.Current:0}/{ectoplasm.Max:0}", _textStyle);
-            GUILayout.Label($"[{c.ToggleGhostFloatKey.Value}] Ghost Float  |  [{c.HeadWiggleKey.Value}] Head Honk  |  [{c.QuickVoiceManifestKey.Value}] Walkie",
+            GUILayout.Label($"[{cfg.ToggleGhostFloatKey.Value}] Ghost Float  |  [{cfg.HeadWiggleKey.Value}] Head Honk  |  [{cfg.QuickVoiceManifestKey.Value}] Walkie",
                 _dimStyle);
         }
         else
         {
             string tetherMarker = state.IsAtTetherLimit ? " <color=#FF9966>(MAX TETHER)</color>" : string.Empty;
-            GUILayout.Label($"<b>GHOST</b>  |  Anchor: {state.CurrentAnchorLabel} ({state.LastAnchorDistance:0.0}m/{c.TetherRadius.Value:0}m){tetherMarker}", _textStyle);
+            GUILayout.Label($"<b>GHOST</b>  |  Anchor: {state.CurrentAnchorLabel} ({state.LastAnchorDistance:0.0}m/{cfg.TetherRadius.Value:0}m){tetherMarker}", _textStyle);
             GUILayout.Label($"Ectoplasm: <b>{ectoplasm.Current:0}</b> / {ectoplasm.Max:0}  (+{ectoplasm.RegenPerSecond:0.0}/s, {ectoplasm.DeadCount} dead)", _textStyle);
 
             if (router.TryGetSelectedAbility(out GhostAbilityInfo info))
@@ -77,14 +76,14 @@ public sealed class MinimalGhostHud
                 GUILayout.Label(router.CurrentTargetHint, _dimStyle);
             }
 
-            GUILayout.Label($"[{c.CycleAbilityPrevKey.Value}/{c.CycleAbilityNextKey.Value}] Cycle | [{c.UseAbilityKey.Value}] Cast | [{c.ToggleAnchorKey.Value}] Anchor | [{c.ToggleGhostFloatKey.Value}] Exit",
+            GUILayout.Label($"[{cfg.CycleAbilityPrevKey.Value}/{cfg.CycleAbilityNextKey.Value}] Cycle | [{cfg.UseAbilityKey.Value}] Cast | [{cfg.ToggleAnchorKey.Value}] Anchor | [{cfg.ToggleGhostFloatKey.Value}] Exit",
                 _dimStyle);
         }
 
         if (betRowVisible)
         {
             GUILayout.Label(
-                $"<color=#FFD966>{multiGhost.LocalActiveBetLabel}</color>  (chat: {c.BetCommandPrefix.Value} <name>)",
+                $"<color=#FFD966>{multiGhost.LocalActiveBetLabel}</color>  (chat: {cfg.BetCommandPrefix.Value} <name>)",
                 _dimStyle);
         }
 
