@@ -155,10 +155,10 @@ public sealed class TetherAnchorManager
                 Vector3 slideDir = slide / slideLen;
                 // Short secondary sweep only (not the full original delta).
                 const float secondaryProbeRadius = probeRadius; // same thickness as first sweep
-                if (TryFindBlockingHit(after, slideDir, slideLen + 0.04f, secondaryProbeRadius, out RaycastHit hit2))
+                if (TryFindBlockingHit(after, slideDir, slideLen + 0.04f, secondaryProbeRadius, out RaycastHit slideHit))
                 {
-                    float travel2 = Mathf.Max(0f, hit2.distance - 0.04f);
-                    return after + slideDir * travel2;
+                    float slideTravel = Mathf.Max(0f, slideHit.distance - 0.04f);
+                    return after + slideDir * slideTravel;
                 }
 
                 return after + slide;
