@@ -256,8 +256,8 @@ namespace PoltergeistProtocol.Core
                 // Depleted means 15% or less battery life, or no bars. ExecuteRaycastAbility
                 // applies the same rule, so the hint and the action agree only while both
                 // thresholds match.
-                bool dead = battery.batteryLife <= 15f || battery.currentBars == 0;
-                CurrentTargetHint = dead ? $"Depleted Battery ({battery.batteryLife:0}%) -> +{(cfg.StaticJumpStartChargePercent.Value * 100f):0}%" : $"Battery still has {battery.batteryLife:0}% (only depleted tools)";
+                bool depleted = battery.batteryLife <= 15f || battery.currentBars == 0;
+                CurrentTargetHint = depleted ? $"Depleted Battery ({battery.batteryLife:0}%) -> +{(cfg.StaticJumpStartChargePercent.Value * 100f):0}%" : $"Battery still has {battery.batteryLife:0}% (only depleted tools)";
                 return;
             }
 
@@ -358,28 +358,28 @@ namespace PoltergeistProtocol.Core
                     // is skipped.
                     Vector3 lfTarget = TryRaycastTarget(12f, out RaycastHit lfHit) ? lfHit.point : _state.GhostPosition + (lookDir * 4f);
                     // Zero is sent when no living player is chosen as the flicker host.
-                    int hostPlayerId = 0;
+                    int hostViewId = 0;
                     if (lfHit.collider != null)
                     {
                         PlayerAvatar hitPlayer = lfHit.collider.GetComponentInParent<PlayerAvatar>();
                         if (hitPlayer != null && !hitPlayer.deadSet && hitPlayer.photonView != null)
                         {
-                            hostPlayerId = hitPlayer.photonView.ViewID;
+                            hostViewId = hitPlayer.photonView.ViewID;
                         }
                     }
                     // Fallback to the spectated teammate when the ray hit no living player. That
                     // teammate counts only if within the flicker radius of the target. The check
                     // uses squared distances: radius 5 compares against 25.
-                    if (hostPlayerId == 0 && SpectateCamera.instance?.player != null && !SpectateCamera.instance.player.deadSet && SpectateCamera.instance.player.photonView != null)
+                    if (hostViewId == 0 && SpectateCamera.instance?.player != null && !SpectateCamera.instance.player.deadSet && SpectateCamera.instance.player.photonView != null)
                     {
                         if ((SpectateCamera.instance.player.transform.position - lfTarget).sqrMagnitude <= (cfg.RoomLightFlickerRadius.Value * cfg.RoomLightFlickerRadius.Value))
                         {
-                            hostPlayerId = SpectateCamera.instance.player.photonView.ViewID;
+                            hostViewId = SpectateCamera.instance.player.photonView.ViewID;
                         }
                     }
                     // The receiver reads this payload by position: x, y, z, host view id,
                     // duration.
-                    _net.SendToAll(PoltergeistOpCode.LightFlickerBroadcast, true, new object[] { lfTarget.x, lfTarget.y, lfTarget.z, hostPlayerId, cfg.RoomLightFlickerDuration.Value });
+                    _net.SendToAll(PoltergeistOpCode.LightFlickerBroadcast, true, new object[] { lfTarget.x, lfTarget.y, lfTarget.z, hostViewId, cfg.RoomLightFlickerDuration.Value });
                     _state.ShowToast("Light Flicker!", 1.2f);
                     executed = true;
                     break;
@@ -439,10 +439,10 @@ namespace PoltergeistProtocol.Core
                     executed = true;
                     break;
                 case GhostAbilityId.GoosebumpBoost:
-                    var targetBloodsucker = FindNearbyLivingPlayer(cfg.GoosebumpBoostPassThroughRadius.Value);
-                    if (targetBloodsucker == null || targetBloodsucker.photonView == null) { _state.ShowToast("Move closer to a living teammate!", 1.2f); return; }
-                    _net.SendToAll(PoltergeistOpCode.GoosebumpBoostRequest, true, new object[] { targetBloodsucker.photonView.ViewID });
-                    _state.ShowToast("Goosebump Boost -> " + SemiFunc.PlayerGetName(targetBloodsucker) + "!", 1.5f);
+                    var boostTarget = FindNearbyLivingPlayer(cfg.GoosebumpBoostPassThroughRadius.Value);
+                    if (boostTarget == null || boostTarget.photonView == null) { _state.ShowToast("Move closer to a living teammate!", 1.2f); return; }
+                    _net.SendToAll(PoltergeistOpCode.GoosebumpBoostRequest, true, new object[] { boostTarget.photonView.ViewID });
+                    _state.ShowToast("Goosebump Boost -> " + SemiFunc.PlayerGetName(boostTarget) + "!", 1.5f);
                     executed = true;
                     break;
                 default:
@@ -620,8 +620,8 @@ namespace PoltergeistProtocol.Core
 
             // When not free floating, a random direction from inside the unit sphere is used. Only
             // its X and Z are sent.
-            Vector3 randomDir = _state.IsFreeFloating ? (_state.GhostRotation * Vector3.forward) : UnityEngine.Random.insideUnitSphere;
-            _net.SendToMaster(PoltergeistOpCode.HeadWiggleRequest, new object[] { head.photonView.ViewID, randomDir.x, randomDir.z });
+            Vector3 wiggleDir = _state.IsFreeFloating ? (_state.GhostRotation * Vector3.forward) : UnityEngine.Random.insideUnitSphere;
+            _net.SendToMaster(PoltergeistOpCode.HeadWiggleRequest, new object[] { head.photonView.ViewID, wiggleDir.x, wiggleDir.z });
 
             _localCooldowns[GhostAbilityId.HeadWiggleHonk] = Time.unscaledTime + Plugin.ConfigSettings.HeadWiggleHonkCooldown.Value;
             _state.ShowToast("Head Wiggle & Honk!", 1.2f);
