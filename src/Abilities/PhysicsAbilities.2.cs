@@ -57,9 +57,7 @@ public sealed class PhysicsAbilities {
             hold.Rb.linearVelocity *= 0.2f;
             hold.Rb.angularVelocity *= 0.15f;
             Quaternion delta = hold.HeldRotation * Quaternion.Inverse(hold.Rb.rotation);
-            float angleDeg = 0f;
-            Vector3 axis = Vector3.up;
-            delta.ToAngleAxis(out angleDeg, out axis);
+            delta.ToAngleAxis(out float angleDeg, out Vector3 axis);
             // ToAngleAxis returns 0..360 degrees; folding the result to -180..180 makes the door
             // turn back the short way.
             if (angleDeg > 180f) angleDeg -= 360f;
@@ -115,7 +113,7 @@ public sealed class PhysicsAbilities {
     private void HandleNetworkMessage(PoltergeistOpCode opCode, object[] args, int senderActor) {
         // Clients ignore requests. Only the host applies physics, so each effect happens exactly
         // once.
-        if (SemiFunc.IsMultiplayer() && !Photon.Pun.PhotonNetwork.IsMasterClient) {
+        if (SemiFunc.IsMultiplayer() && !PhotonNetwork.IsMasterClient) {
             return;
         }
 
@@ -195,14 +193,14 @@ public sealed class PhysicsAbilities {
         dir.Normalize();
 
         // The mass floor of 0.25 keeps very light objects from getting a near-zero sqrt force.
-        float massMult = Mathf.Max(0.25f, pgo.rb.mass);
+        float effectiveMass = Mathf.Max(0.25f, pgo.rb.mass);
         float massCap = Mathf.Max(0.5f, config.PoltergeistFlickMaxMass.Value);
         // Objects over the mass cap get a damped push unless it is a combo. For example, mass 4
         // with cap 2 gives 0.5, clamped to 0.35. Mass 20 gives 0.1, raised to 0.12.
-        float forceScale = combo || massMult <= massCap ? 1f : Mathf.Clamp(massCap / massMult, 0.12f, 0.35f);
+        float forceScale = combo || effectiveMass <= massCap ? 1f : Mathf.Clamp(massCap / effectiveMass, 0.12f, 0.35f);
         // This is the smaller of the config ceiling and 4.5*sqrt(mass). For example, mass 1 gives
         // at most 4.5 and mass 4 gives at most 9, before the combo multiplier and mass scale.
-        float finalForce = Mathf.Min(config.MaxFlickForce.Value * forceMult, 4.5f * Mathf.Sqrt(massMult) * forceMult) * forceScale;
+        float finalForce = Mathf.Min(config.MaxFlickForce.Value * forceMult, 4.5f * Mathf.Sqrt(effectiveMass) * forceMult) * forceScale;
 
         pgo.rb.WakeUp();
         pgo.rb.AddForce(dir * finalForce, ForceMode.Impulse);
@@ -372,7 +370,7 @@ public sealed class PhysicsAbilities {
         // In multiplayer the flash goes out by RPC so every client sees it. Otherwise the light is
         // set directly.
         if (SemiFunc.IsMultiplayer() && head.photonView != null) {
-            head.photonView.RPC("FlashEyeRPC", Photon.Pun.RpcTarget.All, 1);
+            head.photonView.RPC("FlashEyeRPC", RpcTarget.All, 1);
         } else if (head.eyeFlashLight != null) {
             head.eyeFlashLight.color = head.eyeFlashPositiveColor;
             head.eyeFlashLight.intensity = head.eyeFlashLightIntensity > 0f ? head.eyeFlashLightIntensity : 2f;
