@@ -469,15 +469,15 @@ namespace PoltergeistProtocol.Abilities
             var lm = LightManager.instance;
             if (lm == null) return;
 
-            float span = Plugin.ConfigSettings.RoomLightFlickerRadius.Value;
-            float span2 = span * span;
+            float radius = Plugin.ConfigSettings.RoomLightFlickerRadius.Value;
+            float radiusSq = radius * radius;
 
             if (lm.flickeringLights != null)
             {
                 for (int i = 0; i < lm.flickeringLights.Count; i++)
                 {
                     var pf = lm.flickeringLights[i];
-                    if (pf != null && (pf.transform.position - origin).sqrMagnitude <= span2)
+                    if (pf != null && (pf.transform.position - origin).sqrMagnitude <= radiusSq)
                     {
                         pf.BurstStart(duration, 0);
                     }
@@ -491,7 +491,7 @@ namespace PoltergeistProtocol.Abilities
                 {
                     var pl = lm.propLights[i];
                     if (pl == null || pl.turnedOff || pl.lightComponent == null || !pl.lightComponent.enabled) continue;
-                    if ((pl.transform.position - origin).sqrMagnitude > span2) continue;
+                    if ((pl.transform.position - origin).sqrMagnitude > radiusSq) continue;
                     if (IsLightAlreadyFlickering(pl)) continue;
 
                     _lightFlickers.Add(new LightFlickerEntry
@@ -521,8 +521,7 @@ namespace PoltergeistProtocol.Abilities
             var pgo = pv.GetComponent<PhysGrabObject>();
             if (pgo == null || pgo.rb == null || pgo.isPlayer || pgo.isEnemy || pgo.playerGrabbing == null || pgo.playerGrabbing.Count == 0) return;
 
-            float waitSec;
-            if (!_guardrails.TryConsumeTargetCooldown(TargetCategory.Valuable, viewID, out waitSec)) return;
+            if (!_guardrails.TryConsumeTargetCooldown(TargetCategory.Valuable, viewID, out _)) return;
 
             var cfg = Plugin.ConfigSettings;
             float duration = cfg.CursedGripDuration.Value;
