@@ -299,12 +299,12 @@ namespace PoltergeistProtocol.Abilities
             });
 
             // Shared spooky freeze SFX — heard by everyone.
-            PlayerDeathHead deathHeadSfx = PlayerAvatar.instance?.playerDeathHead;
-            if (deathHeadSfx?.eyeFlashNegativeSound != null &&
-                deathHeadSfx.eyeFlashNegativeSound.Sounds != null &&
-                deathHeadSfx.eyeFlashNegativeSound.Sounds.Length > 0)
+            PlayerDeathHead deathHead = PlayerAvatar.instance?.playerDeathHead;
+            if (deathHead?.eyeFlashNegativeSound != null &&
+                deathHead.eyeFlashNegativeSound.Sounds != null &&
+                deathHead.eyeFlashNegativeSound.Sounds.Length > 0)
             {
-                deathHeadSfx.eyeFlashNegativeSound.Play(pos, 0.4f, 1f, 1f, 1f);
+                deathHead.eyeFlashNegativeSound.Play(pos, 0.4f, 1f, 1f, 1f);
             }
         }
 

@@ -153,19 +153,19 @@ public sealed class SupportAbilities {
     private static void ExecuteGoosebumpBoost(object[] args) {
         if (args.Length < 1 || args[0] is not int viewId) return;
         PhotonView view = PhotonView.Find(viewId);
-        PlayerAvatar a = view != null ? view.GetComponent<PlayerAvatar>() : null;
-        if (a == null || a.deadSet) return;
+        PlayerAvatar target = view != null ? view.GetComponent<PlayerAvatar>() : null;
+        if (target == null || target.deadSet) return;
 
         // Uses the local player's death-head sound asset, played at the target's position on every
         // client.
         var head = PlayerAvatar.instance?.playerDeathHead;
         if (head?.eyeFlashPositiveSound is { Sounds.Length: > 0 }) {
-            head.eyeFlashPositiveSound.Play(a.transform.position, 0.55f, 1f, 1f, 1f);
+            head.eyeFlashPositiveSound.Play(target.transform.position, 0.55f, 1f, 1f, 1f);
         }
 
         // Only the client whose own avatar is the target changes stamina. For example, EnergyStart
         // 40 with 0.2 adds 8, capped at 40.
-        if (a == PlayerAvatar.instance && PlayerController.instance != null) {
+        if (target == PlayerAvatar.instance && PlayerController.instance != null) {
             PlayerController pc = PlayerController.instance;
             float pct = Mathf.Clamp(Plugin.ConfigSettings.GoosebumpBoostStaminaGainPercent.Value, 0.05f, 0.35f);
             float add = pc.EnergyStart * pct;
